@@ -26,7 +26,7 @@ namespace Example
                                      (sender, certificate, chain, errors) =>
                                      {
                                        Console.WriteLine(certificate.Subject);
-                                       return true;
+                                       return errors == SslPolicyErrors.None;
                                      },
                                      null, EncryptionPolicy.RequireEncryption, targetHost, null, SslProtocols.None, false);
       }

@@ -53,6 +53,7 @@ namespace Tests
                                                    (sender, certificate, chain, errors) => certificate.Subject == "CN=localhost",
                                                    null, EncryptionPolicy.RequireEncryption, "localhost", null, SslProtocols.None, false);
       Assert.Equal(new[] { "LISTPOW", "A", "B" }, Run(client));
+      Assert.Throws<AuthenticationException>(() => Example.Example.Main(new[] { "--tls", "localhost:" + port, "LISTPOW" }));
     }
 
     [Fact]

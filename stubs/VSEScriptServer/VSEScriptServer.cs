@@ -16,6 +16,10 @@ namespace Stubs
     public static void Main(string[] args)
     {
       X509Certificate2 certificate = Array.IndexOf(args, "--tls") >= 0 ? MakeCertificate() : null;
+      if (certificate != null)
+      {
+        File.WriteAllText("localhost.pem", certificate.ExportCertificatePem());
+      }
       int port = args.Length > 0 && args[0] != "--tls" ? Convert.ToInt32(args[0]) : 4711;
       TcpListener listener = new TcpListener(IPAddress.Loopback, port);
       listener.Start();
