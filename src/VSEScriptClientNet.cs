@@ -72,11 +72,11 @@ namespace IBM.VSE.Script.VSEScriptClient
       } 
       else
       {
-        int _colon = host.IndexOf(':');
-        if (_colon > 0)
+        int colon = host.IndexOf(':');
+        if (colon > 0)
         {
-          server = host.Substring(0, _colon);
-          string portspec = host.Substring(_colon + 1);
+          server = host.Substring(0, colon);
+          string portspec = host.Substring(colon + 1);
           port = Convert.ToInt32(portspec);
         }
       }
